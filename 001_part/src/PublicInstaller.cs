@@ -15,7 +15,7 @@ using System.Threading;
 
 internal static class PublicInstaller
 {
-    private const InstallerPackagePolicy PackagePolicy = InstallerPackagePolicy.ProductionSigned;
+    private const InstallerPackagePolicy PackagePolicy = InstallerPackagePolicy.Production;
     private const int MaximumEntries = 20000;
     private const long MaximumExpandedBytes = 8L * 1024L * 1024L * 1024L;
     private const long MaximumEntryBytes = 2L * 1024L * 1024L * 1024L;
@@ -71,8 +71,7 @@ internal static class PublicInstaller
             // the installer file. The file stays open with FileShare.Read, so the bytes cannot be
             // rewritten between the two passes.
             using var archiveView = new ReadOnlySliceStream(installerStream, overlay.Footer.Archive.Offset, overlay.Footer.Archive.Length, leaveOpen: true);
-            PackageValidationReceipt receipt = BoundedZipPackageValidator.Validate(archiveView, overlay, DateTimeOffset.UtcNow, PackagePolicy, cancellation);
-            string packageDirectoryName = receipt.TopLevelPrefix.TrimEnd('/');
+            string packageDirectoryName = ValidateArchiveAndBinding(archiveView, overlay);
             cancellation.ThrowIfCancellationRequested();
 
             stagingRoot = CreateSecureTemporaryRoot();

@@ -21,7 +21,7 @@ public static class WrapperOverlayReader
         var originalPosition = stream.Position;
         try
         {
-            if (stream.Length <= WrapperOverlayFooter.ByteLength ||
+            if (stream.Length <= WrapperOverlayFooter.EncodedSize ||
                 stream.Length > WrapperOverlayLimits.MaximumSignedWrapperBytes)
             {
                 throw Failure("wrapper-size", "The wrapper size is outside the permitted range.");
@@ -30,14 +30,14 @@ public static class WrapperOverlayReader
             var peLayout = PeAuthenticodeLayoutReader.ReadAndValidate(stream);
             // Everything after LogicalContentEnd, such as the certificate table, is excluded, so
             // the footer must sit just before it.
-            if (peLayout.LogicalContentEnd <= WrapperOverlayFooter.ByteLength ||
+            if (peLayout.LogicalContentEnd <= WrapperOverlayFooter.EncodedSize ||
                 peLayout.LogicalContentEnd > WrapperOverlayLimits.MaximumWrapperBytes)
             {
                 throw Failure("wrapper-size", "The logical wrapper size is outside the permitted range.");
             }
 
-            var footerOffset = peLayout.LogicalContentEnd - WrapperOverlayFooter.ByteLength;
-            var footerBytes = ReadExact(stream, footerOffset, WrapperOverlayFooter.ByteLength);
+            var footerOffset = peLayout.LogicalContentEnd - WrapperOverlayFooter.EncodedSize;
+            var footerBytes = ReadExact(stream, footerOffset, WrapperOverlayFooter.EncodedSize);
             var footer = WrapperOverlayFooter.Decode(footerBytes, footerOffset);
             ScanForDuplicateFooterAndVerifySections(
                 stream,
@@ -135,7 +135,7 @@ public static class WrapperOverlayReader
                 // that decodes as a full footer within the logical content is rejected.
                 if (magicOffset != expectedFooterOffset &&
                     magicOffset >= 0 &&
-                    magicOffset + WrapperOverlayFooter.ByteLength <= logicalContentEnd &&
+                    magicOffset + WrapperOverlayFooter.EncodedSize <= logicalContentEnd &&
                     IsStructurallyValidFooterAt(stream, magicOffset))
                 {
                     throw Failure("footer-duplicate", "The wrapper contains more than one structurally valid footer.");
@@ -194,7 +194,7 @@ public static class WrapperOverlayReader
         var originalPosition = stream.Position;
         try
         {
-            WrapperOverlayFooter.Decode(ReadExact(stream, offset, WrapperOverlayFooter.ByteLength), offset);
+            WrapperOverlayFooter.Decode(ReadExact(stream, offset, WrapperOverlayFooter.EncodedSize), offset);
             return true;
         }
         catch (WrapperFormatException)
