@@ -23,32 +23,19 @@ public class WrapperBindingCodecTests
     {
         var json = Encoding.UTF8.GetString(WrapperBindingCodec.EncodeCanonical(Binding));
         // No binding value holds a comma, so the object splits into its ten fields.
-        var fields = json[1..^1].Split(',').ToList();
-        switch (change)
+        var fields = json[1..^1].Split(',');
+        json = change switch
         {
-            case "added-space":
-                json = json.Replace(",", ", ");
-                break;
-            case "swapped-fields":
-                (fields[0], fields[1]) = (fields[1], fields[0]);
-                break;
-            case "repeated-field":
-                fields.Insert(1, fields[0]);
-                break;
-            case "uppercase-digest":
-                json = json.Replace(Binding.ArchiveSha256, Binding.ArchiveSha256.ToUpperInvariant());
-                break;
-            default:
-                fields.RemoveAt(fields.Count - 1);
-                break;
-        }
-
-        if (change is "swapped-fields" or "repeated-field" or "last-field-left-out")
-        {
-            json = "{" + string.Join(',', fields) + "}";
-        }
+            "added-space" => json.Replace(",", ", "),
+            "swapped-fields" => Join([fields[1], fields[0], .. fields[2..]]),
+            "repeated-field" => Join([fields[0], .. fields]),
+            "uppercase-digest" => json.Replace(Binding.ArchiveSha256, Binding.ArchiveSha256.ToUpperInvariant()),
+            _ => Join(fields[..^1]),
+        };
 
         var exception = Assert.Throws<WrapperFormatException>(() => WrapperBindingCodec.ParseCanonical(Encoding.UTF8.GetBytes(json)));
         Assert.Equal(failureCode, exception.FailureCode);
+
+        static string Join(string[] fields) => "{" + string.Join(',', fields) + "}";
     }
 }
