@@ -139,7 +139,7 @@ internal static class PublicInstaller
         }
     }
 
-    private static string ValidateArchiveAndBinding(Stream archiveStream, ValidatedWrapperOverlay overlay)
+    internal static string ValidateArchiveAndBinding(Stream archiveStream, ValidatedWrapperOverlay overlay)
     {
         using var archive = new ZipArchive(archiveStream, ZipArchiveMode.Read, leaveOpen: true);
         var entries = ValidateEntries(archive);
@@ -352,7 +352,7 @@ internal static class PublicInstaller
         return roots[0];
     }
 
-    private static string ReadCompiledTrustFingerprint()
+    internal static string ReadCompiledTrustFingerprint()
     {
         string[] values = Assembly.GetExecutingAssembly().GetCustomAttributes<AssemblyMetadataAttribute>()
             .Where(attribute => string.Equals(attribute.Key, "TrustedReleaseKeySha256", StringComparison.Ordinal))
