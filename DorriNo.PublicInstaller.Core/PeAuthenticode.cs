@@ -33,7 +33,7 @@ public static class PeAuthenticodeLayoutReader
         }
 
         // Anything shorter than 64 bytes cannot hold the DOS header read just below.
-        if (stream.Length is < 64 or > 8_875_168_000L)
+        if (stream.Length is < 64 or > WrapperOverlayLimits.MaximumSignedWrapperBytes)
         {
             throw Failure("pe-size", "The PE file size is outside the permitted range.");
         }
@@ -121,7 +121,7 @@ public static class PeAuthenticodeLayoutReader
         // An offset or size of zero on its own, a size above 16 MiB or an offset not aligned to
         // eight bytes is rejected.
         if (certificateOffset == 0 || certificateSize == 0 ||
-            certificateSize > 16 * 1024 * 1024 || (certificateOffset & 7) != 0)
+            certificateSize > WrapperOverlayLimits.MaximumCertificateTableBytes || (certificateOffset & 7) != 0)
         {
             throw Failure("pe-certificate-bounds", "The PE certificate table offset or size is invalid.");
         }

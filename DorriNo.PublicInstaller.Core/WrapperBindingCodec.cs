@@ -13,7 +13,7 @@ public static partial class WrapperBindingCodec
     /// Caps the raw binding before parsing, and matches the 16 KiB binding section limit that the
     /// footer enforces.
     /// </summary>
-    private const int MaximumCanonicalBindingBytes = 16 * 1024;
+    private const int MaximumCanonicalBindingBytes = WrapperOverlayLimits.MaximumBindingBytes;
 
     private static readonly string[] RequiredPropertyOrder =
     [
@@ -219,7 +219,7 @@ public static partial class WrapperBindingCodec
         // The 8 GiB ceiling is 8 × 1024³ = 8,589,934,592 bytes, the same as the footer's archive
         // length limit.
         if (binding.ReleaseSequence <= 0 || binding.ArchiveSize <= 0 ||
-            binding.ArchiveSize > 8L * 1024 * 1024 * 1024)
+            binding.ArchiveSize > WrapperOverlayLimits.MaximumArchiveBytes)
         {
             throw Failure("binding-range", "ReleaseSequence or ArchiveSize is outside the permitted range.");
         }

@@ -78,7 +78,7 @@ public sealed record WrapperOverlayFooter(
         var baseLength = BinaryPrimitives.ReadInt64LittleEndian(bytes[176..]);
         // The sections must form one chain: base length → archive → binding → signature → footer,
         // with no gaps or overlaps. The base program is limited to 256 MiB.
-        if (baseLength <= 0 || baseLength > 256L * 1024 * 1024 ||
+        if (baseLength <= 0 || baseLength > WrapperOverlayLimits.MaximumBaseExecutableBytes ||
             encodedFooterOffset != footerOffset || archive.Offset != baseLength ||
             binding.Offset != archive.End || signature.Offset != binding.End ||
             signature.End != footerOffset)
@@ -87,9 +87,9 @@ public sealed record WrapperOverlayFooter(
         }
 
         // Zero-length sections pass the layout check, so they are rejected here.
-        if (archive.Length <= 0 || archive.Length > 8L * 1024 * 1024 * 1024 ||
-            binding.Length <= 0 || binding.Length > 16 * 1024 ||
-            signature.Length <= 0 || signature.Length > 4096)
+        if (archive.Length <= 0 || archive.Length > WrapperOverlayLimits.MaximumArchiveBytes ||
+            binding.Length <= 0 || binding.Length > WrapperOverlayLimits.MaximumBindingBytes ||
+            signature.Length <= 0 || signature.Length > WrapperOverlayLimits.MaximumSignatureBytes)
         {
             throw Failure("footer-bounds", "An overlay section length is outside the permitted range.");
         }
