@@ -144,7 +144,7 @@ public static class WrapperOverlayReader
                 searchOffset = absoluteIndex + 1;
             }
 
-            // Keeps up to magic.Length - 1 trailing bytes; with a 4-byte magic, 3 bytes carry
+            // Keeps up to magic.Length - 1 trailing bytes; with the 16-byte magic, 15 bytes carry
             // over. A full match cannot fit in them, so no occurrence is counted twice.
             carried = Math.Min(magic.Length - 1, available);
             window[(available - carried)..].CopyTo(buffer);
